@@ -6,9 +6,6 @@ using System.Text.Json.Serialization;
 
 namespace DalsaLin.Direct;
 
-/// <summary>The part of the review that is being corrected.</summary>
-public enum ReviewField { Rating, Name, Text }
-
 /// <summary>
 /// What the owner has written so far, so closing Settings does not lose a half-written note.
 /// </summary>

@@ -12,6 +12,13 @@ namespace DalsaLin.Direct
     /// <param name="Signature">BelsaRel's signature for the installer.</param>
     public sealed record UpdateInstaller(Uri File, long Length, string Sha256, byte[] Signature);
 
+    /// <summary>A newer version on belsarel.com.</summary>
+    /// <param name="Download">The download page, for a PC the installer is not offered to.</param>
+    /// <param name="Notes">What is new in it.</param>
+    /// <param name="Installer">The installer the app can fetch itself, or null when the file describes none completely.</param>
+    /// <param name="Critical">Only a JSON true in the file makes it critical.</param>
+    public sealed record UpdateInfo(Version Version, Uri Download, Uri Notes, UpdateInstaller? Installer, bool Critical);
+
     /// <summary>How a check of belsarel.com turned out.</summary>
     public enum UpdateStatus
     {

@@ -116,7 +116,7 @@ internal static class DirectApp
         UpdateCheck check;
         try
         {
-            check = await updates.CheckAsync(openIfUpdate: false);
+            check = await updates.CheckAsync(announce: false);
         }
         catch (Exception)
         { check = new UpdateCheck(UpdateStatus.Failed); }
@@ -229,8 +229,8 @@ internal static class DirectApp
         else
             new AlertDialog(Strings.Get("Update_CheckFailedTitle"),
                 "This copy does not check for updates (a development build or a separate data folder).",
-                new AlertButton(Strings.Get("Update_OK")), default)
-                .Present(null);
+                [Strings.Get("Update_OK")], 0, 0)
+                .Present();
     }
 }
 
@@ -287,7 +287,7 @@ public sealed class ReviewWindow : System.Windows.Window
             VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
             VerticalContentAlignment = System.Windows.VerticalAlignment.Top,                  // empty box does not center the cursor in the height
         };
-        _count = DalsaLin.Windows.Ui.Secondary("", 6);
+        _count = Ui.Secondary("", 6);
         _status = new System.Windows.Controls.TextBlock
         {
             FontSize = 14, TextWrapping = System.Windows.TextWrapping.Wrap,
@@ -344,10 +344,10 @@ public sealed class ReviewWindow : System.Windows.Window
         // rest.
         System.Windows.Controls.DockPanel.SetDock(_count, System.Windows.Controls.Dock.Right);
         countDock.Children.Add(_count);
-        countDock.Children.Add(DalsaLin.Windows.Ui.Secondary(string.Format(System.Globalization.CultureInfo.CurrentCulture,
+        countDock.Children.Add(Ui.Secondary(string.Format(System.Globalization.CultureInfo.CurrentCulture,
             Strings.Get("Review_TextLimits"), 20, 800), 6));
         body.Children.Add(countDock);
-        var note = DalsaLin.Windows.Ui.Secondary(Strings.Get("Review_Note"), 14);
+        var note = Ui.Secondary(Strings.Get("Review_Note"), 14);
         note.TextWrapping = System.Windows.TextWrapping.Wrap;
         body.Children.Add(note);
         body.Children.Add(_status);
@@ -500,7 +500,7 @@ public sealed class ReviewWindow : System.Windows.Window
         Content = content;
     }
 
-    static System.Windows.Controls.Grid Heading(string text)
+    internal static System.Windows.Controls.Grid Heading(string text)
     {
         var grid = new System.Windows.Controls.Grid();
         grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });

@@ -227,7 +227,7 @@ public sealed class UpdateNotifier
 	{
 		UpdateStatus.UpToDate => (Strings.Get("Update_UpToDateTitle"),
 			string.Format(Strings.Get("Update_UpToDateText"), AppInfo.Version)),
-		UpdateStatus.CannotReach => (Strings.Get("Update_CheckFailedTitle"), Strings.Get("Update_ErrorOffline")),
+		UpdateStatus.Offline => (Strings.Get("Update_CheckFailedTitle"), Strings.Get("Update_ErrorOffline")),
 		_ => (Strings.Get("Update_CheckFailedTitle"), Strings.Get("Update_ErrorServer")),
 	};
 
