@@ -9,6 +9,14 @@ sealed class FakeHandler(Func<HttpRequestMessage, HttpResponseMessage> answer) :
 
 	public static FakeHandler Status(HttpStatusCode status, string body = "") => new(_ => new(status) { Content = new StringContent(body) });
 
+	/// <summary>Serves the bytes with the Content-Length given, or none when it is null.</summary>
+	public static FakeHandler Installer(byte[] body, long? length = null) => new(_ =>
+	{
+		var content = new ByteArrayContent(body);
+		content.Headers.ContentLength = length;
+		return new(HttpStatusCode.OK) { Content = content };
+	});
+
 	public HttpClient Client() => new(this);
 
 	protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)

@@ -93,4 +93,32 @@ public class ReviewTests
 
 		Assert.Null(reviewer.Draft);
 	}
+	[Theory]
+	[InlineData(0, "A", "short", "Rating")]
+	[InlineData(6, "Ann", "long enough to be a review", "Rating")]
+	[InlineData(5, "A", "short", "Name")]
+	[InlineData(5, " A ", "long enough to be a review", "Name")]
+	[InlineData(5, "Ann\u0001", "long enough to be a review", "Name")]
+	[InlineData(5, "Jo \t Ann", "long enough to be a review", null)]
+	[InlineData(5, "Ann", "short", "Text")]
+	[InlineData(5, "Ann", "nineteen characters\r\n", "Text")]
+	[InlineData(5, "Ann", "nineteen\r\ncharacters", "Text")]
+	[InlineData(5, "Ann", "nineteen\r\ncharacters!", null)]
+	public void The_first_wrong_field_from_the_top_is_named(int rating, string name, string text, string? field)
+		=> Assert.Equal(field, ReviewRules.Problem(new ReviewDraft(rating, name, text))?.ToString());
+
+	[Theory]
+	[InlineData("name", "x", 60, true)]
+	[InlineData("name", "x", 61, false)]
+	[InlineData("name", "\U0001F600", 60, true)]
+	[InlineData("name", "\U0001F600", 61, false)]
+	[InlineData("text", "x", 800, true)]
+	[InlineData("text", "x", 801, false)]
+	[InlineData("text", "\U0001F600", 800, true)]
+	public void Name_and_text_are_counted_as_the_site_counts_them(string part, string unit, int count, bool valid)
+	{
+		var written = string.Concat(Enumerable.Repeat(unit, count));
+		var draft = part == "name" ? new ReviewDraft(5, written, "long enough to be a review") : new ReviewDraft(5, "Ann", written);
+		Assert.Equal(valid, ReviewRules.Problem(draft) is null);
+	}
 }
