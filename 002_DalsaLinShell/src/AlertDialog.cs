@@ -20,7 +20,6 @@ internal sealed class AlertDialog : Window
 		Width = 440;
 		SizeToContent = SizeToContent.Height;
 		ResizeMode = ResizeMode.NoResize;
-		ShowInTaskbar = false;
 
 		var body = new StackPanel { Margin = new Thickness(24, 20, 24, 24) };
 		body.Children.Add(ReviewWindow.Heading(title));
@@ -62,6 +61,8 @@ internal sealed class AlertDialog : Window
 	{
 		Owner = WindowClosing.Owner(owner ?? Application.Current?.MainWindow);
 		WindowStartupLocation = Owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;
+		// Without an owner to find it by, it needs a taskbar button of its own.
+		ShowInTaskbar = Owner is null;
 		WindowHelpers.Present(this);
 		return _answer.Task;
 	}
