@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using DalsaLin.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
+using Microsoft.Win32;
 
 namespace DalsaLin.Shell;
 
@@ -37,6 +38,16 @@ internal sealed class MainWindow : Window
 		content.Children.Add(bar);
 		content.Children.Add(Page(this, origin));
 		Content = content;
+
+		// Windows raises General when its apps theme changes; the accent and the bar's icon follow it.
+		UserPreferenceChangedEventHandler themeChanged = (_, e) =>
+		{
+			if (e.Category == UserPreferenceCategory.General)
+				Dispatcher.BeginInvoke(() => { AppAccent.Apply(AppIcons.AppsAreDark); bar.UpdateIcon(); });
+		};
+		SystemEvents.UserPreferenceChanged += themeChanged;
+		// The event is static: it would keep the window alive.
+		Closed += (_, _) => SystemEvents.UserPreferenceChanged -= themeChanged;
 	}
 
 	async void ShowAbout()
