@@ -11,8 +11,9 @@ public static class FolderToOpen
         // Length is checked before anything parses the path.
         if (string.IsNullOrWhiteSpace(path) || path.Length > 32000) return null;
         // UNC and device namespaces reinterpret the rest of the string as server/volume syntax: a prefix
-        // check on the raw text admits whatever the system then resolves.
-        if (path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal)) return null;
+        // check on the raw text admits whatever the system then resolves. Either separator counts, in
+        // any mix, as Windows reads both alike.
+        if (path.Length > 1 && path[0] is '\\' or '/' && path[1] is '\\' or '/') return null;
         if (!Path.IsPathFullyQualified(path)) return null;                                  // "", "relative", "C:thing"
         if (path.IndexOfAny(Path.GetInvalidPathChars()) >= 0) return null;
         string full;
