@@ -6,7 +6,6 @@ using System.Windows.Automation.Provider;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using AutomationKey = System.Windows.Input.Key;
 
 namespace DalsaLin.Shell
 {
@@ -85,12 +84,12 @@ namespace DalsaLin.Shell
             // keyboard can never clear a rating back to 0. Right or Up from 0 gives 1.
             int? rating = e.Key switch
             {
-                >= AutomationKey.D1 and <= AutomationKey.D5 => (int)e.Key - (int)AutomationKey.D1 + 1,
-                >= AutomationKey.NumPad1 and <= AutomationKey.NumPad5 => (int)e.Key - (int)AutomationKey.NumPad1 + 1,
-                AutomationKey.Left or AutomationKey.Down => Math.Max(1, Value - 1),
-                AutomationKey.Right or AutomationKey.Up => Math.Min(Max, Math.Max(1, Value + 1)),
-                AutomationKey.Home => 1,
-                AutomationKey.End => Max,
+                >= Key.D1 and <= Key.D5 => (int)e.Key - (int)Key.D1 + 1,
+                >= Key.NumPad1 and <= Key.NumPad5 => (int)e.Key - (int)Key.NumPad1 + 1,
+                Key.Left or Key.Down => Math.Max(1, Value - 1),
+                Key.Right or Key.Up => Math.Min(Max, Math.Max(1, Value + 1)),
+                Key.Home => 1,
+                Key.End => Max,
                 _ => null
             };
             if (rating.HasValue)
