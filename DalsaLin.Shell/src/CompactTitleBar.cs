@@ -121,8 +121,7 @@ public sealed class CompactTitleBar : Grid
 		var scale = VisualTreeHelper.GetDpi(_window).DpiScaleX;
 		GetWindowRect(handle, out var window);
 		// The caption buttons' bounds relative to the window; the default width stands when Windows reports none.
-		const double DefaultRight = DefaultCaptionWidth;
-		var right = DefaultRight;
+		var right = DefaultCaptionWidth;
 		// The bounds are in device pixels relative to the window. For a window 1000 px wide with
 		// buttons starting at 862 and a scale of 1.5, the width is (1000 - 862) / 1.5 = 92 DIPs.
 		if (DwmGetWindowAttribute(handle, DWMWA_CAPTION_BUTTON_BOUNDS, out var buttons, Marshal.SizeOf<RECT>()) == 0 && buttons.Right > buttons.Left)

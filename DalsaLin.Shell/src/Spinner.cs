@@ -19,7 +19,7 @@ namespace DalsaLin.Shell
             Width = Height = size;
             // The pen gets a clone so that freezing it leaves the shared accent brush unfrozen.
             // The arc keeps the accent colour from the moment it was built.
-            _arc = new Pen((Brush)Ui.AccentBrush.CloneCurrentValue(), Thickness)
+            _arc = new Pen(Ui.AccentBrush.CloneCurrentValue(), Thickness)
             {
                 StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round
             };
