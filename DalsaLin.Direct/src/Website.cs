@@ -70,7 +70,7 @@ namespace DalsaLin.Direct
                 Page.Download => "code/download",
                 _ => "support",
             };
-            return folder is null ? $"https://belsarel.com/{site}" : $"{Home}/{folder}/{site}";
+            return folder is null ? $"{Home}/{site}" : $"{Home}/{folder}/{site}";
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace DalsaLin.Direct
         /// English.
         /// </summary>
         public static string CoffeeUrl(CultureInfo culture) =>
-            Folder(culture) is { } folder ? $"{Home}/{folder}/#coffee" : "https://belsarel.com/#coffee";
+            Folder(culture) is { } folder ? $"{Home}/{folder}/#coffee" : $"{Home}/#coffee";
 
         /// <summary>A mail to support with the app name as its subject.</summary>
         public static string SupportMailUrl(string appName) =>

@@ -36,7 +36,7 @@ internal static class DirectApp
         // Any settings change is reported to listeners as a state change.
         Settings.Changed += () => StateChanged?.Invoke();
         Machine = machine ?? InstallationId.MachineId;
-        Reviews = new Reviewer(new ReviewSender(ReviewSender.CreateClient()), Settings, "code", Machine);
+        Reviews = new Reviewer(new ReviewSender(ReviewSender.CreateClient()), Settings, InstallCounter.Product, Machine);
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ internal static class DirectApp
     };
 
     // "Suggest a feature" opens the site's idea page with the language and this device's id filled in.
-    public static void SuggestFeature() => ThisPC.Open(WebIdea.Address("code", AppLanguage.Code, InstallationIdText));
+    public static void SuggestFeature() => ThisPC.Open(WebIdea.Address(WebIdea.App, AppLanguage.Code, InstallationIdText));
 
     static async void CountInstallationDaily()
     {
@@ -194,7 +194,7 @@ internal static class DirectApp
             // opened.
             var culture = System.Globalization.CultureInfo.CurrentUICulture;
             help.Items.Add(Ui.MenuItem(Strings.Get("About_WhatsNew"), () => ThisPC.Open(Website.Url(Website.Page.WhatsNew, culture))));
-            help.Items.Add(Ui.MenuItem(Strings.Get("Help_ContactSupport"), () => ThisPC.Open(Website.SupportMailUrl("DalsaLin"))));
+            help.Items.Add(Ui.MenuItem(Strings.Get("Help_ContactSupport"), () => ThisPC.Open(Website.SupportMailUrl(AppInfo.Name))));
             help.Items.Add(new System.Windows.Controls.Separator());
             if (Updates?.Available is not null)
                 help.Items.Add(Ui.MenuItem(Strings.Get("Tray_UpdateAvailable"), () => Updates?.Show()));
@@ -345,7 +345,7 @@ public sealed class ReviewWindow : System.Windows.Window
         System.Windows.Controls.DockPanel.SetDock(_count, System.Windows.Controls.Dock.Right);
         countDock.Children.Add(_count);
         countDock.Children.Add(Ui.Secondary(string.Format(System.Globalization.CultureInfo.CurrentCulture,
-            Strings.Get("Review_TextLimits"), 20, 800), 6));
+            Strings.Get("Review_TextLimits"), DalsaLin.Direct.ReviewRules.TextMin, DalsaLin.Direct.ReviewRules.TextMax), 6));
         body.Children.Add(countDock);
         var note = Ui.Secondary(Strings.Get("Review_Note"), 14);
         note.TextWrapping = System.Windows.TextWrapping.Wrap;
@@ -412,9 +412,9 @@ public sealed class ReviewWindow : System.Windows.Window
         {
             DalsaLin.Direct.ReviewField.Rating => (Strings.Get("Review_ErrorRating"), (System.Windows.UIElement)_rating),
             DalsaLin.Direct.ReviewField.Name => (string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                Strings.Get("Review_ErrorName"), 2, 60), (System.Windows.UIElement)_name),
+                Strings.Get("Review_ErrorName"), DalsaLin.Direct.ReviewRules.NameMin, DalsaLin.Direct.ReviewRules.NameMax), (System.Windows.UIElement)_name),
             DalsaLin.Direct.ReviewField.Text => (string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                Strings.Get("Review_ErrorText"), 20, 800), (System.Windows.UIElement)_text),
+                Strings.Get("Review_ErrorText"), DalsaLin.Direct.ReviewRules.TextMin, DalsaLin.Direct.ReviewRules.TextMax), (System.Windows.UIElement)_text),
             _ => (string.Format(System.Globalization.CultureInfo.CurrentCulture, Strings.Get("Review_ErrorField"), field), null),
         };
         Status(text, true);
@@ -457,9 +457,9 @@ public sealed class ReviewWindow : System.Windows.Window
         // The count is taken on the cleaned text, not the raw box; at 812 it shows "812/800" in
         // red.
         var count = DalsaLin.Direct.ReviewRules.Length(DalsaLin.Direct.ReviewRules.CleanText(_text.Text));
-        _count.Text = string.Create(System.Globalization.CultureInfo.CurrentCulture, $"{count}/{800}");
+        _count.Text = string.Create(System.Globalization.CultureInfo.CurrentCulture, $"{count}/{DalsaLin.Direct.ReviewRules.TextMax}");
         _count.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty,
-            count > 800 ? "SystemFillColorCriticalBrush" : "TextFillColorSecondaryBrush");
+            count > DalsaLin.Direct.ReviewRules.TextMax ? "SystemFillColorCriticalBrush" : "TextFillColorSecondaryBrush");
     }
 
     // The window stays open: the thanks and a single Close button replace the form and its buttons.
