@@ -124,7 +124,7 @@ namespace DalsaLin.Shell
         readonly System.Windows.Controls.TextBlock _status;
         readonly System.Windows.Controls.ProgressBar _bar;
         readonly System.Windows.Controls.Button _button;
-        Action _action;
+        Action _cancel;
         bool _closingQuietly;
 
         public UpdateProgressWindow(Action cancel)
@@ -139,7 +139,7 @@ namespace DalsaLin.Shell
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             Topmost = true;
 
-            _action = cancel;
+            _cancel = cancel;
             var root = new System.Windows.Controls.Grid { Margin = new Thickness(24, 22, 24, 20) };
             root.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
             root.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
@@ -176,7 +176,7 @@ namespace DalsaLin.Shell
                 HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0),
                 IsCancel = true
             };
-            _button.Click += (_, _) => _action();
+            _button.Click += (_, _) => _cancel();
             stack.Children.Add(_button);
             System.Windows.Controls.Grid.SetColumn(stack, 1);
             root.Children.Add(stack);
